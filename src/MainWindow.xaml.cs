@@ -573,6 +573,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        _api.BaseUrl = _config.ApiUrl;
         LoadDashboardState();
         StartCatalogRefresh();
         ShowHome();

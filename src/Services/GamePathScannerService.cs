@@ -706,4 +706,15 @@ namespace BrimeVo.Services
             catch { return (p ?? "").TrimEnd('\\').ToLowerInvariant(); }
         }
     }
+
+    /// <summary>
+    /// One game found in a Steam, Epic or Ubisoft library.
+    /// </summary>
+    public sealed class InstalledGameInfo
+    {
+        public string Source { get; set; } = "";
+        public string AppId { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string InstallDir { get; set; } = "";
+    }
 }

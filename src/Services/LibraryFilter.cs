@@ -9,6 +9,6 @@ internal static class LibraryFilter
     {
         var compare = CultureInfo.GetCultureInfo("tr-TR").CompareInfo;
         return games.Where(g => string.IsNullOrWhiteSpace(search) || compare.IndexOf(g.Title ?? "", search.Trim(), CompareOptions.IgnoreCase) >= 0)
-            .Where(g => filter switch { 1 => installed(g), 2 => !installed(g), 3 => update(g), _ => true });
+            .Where(g => filter switch { 1 => installed(g), 2 => update(g), 3 => !installed(g), _ => true });
     }
 }
