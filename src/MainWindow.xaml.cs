@@ -910,6 +910,7 @@ public partial class MainWindow : Window
             MakeSettingButton("Kayıtlı Oturumu Temizle", () =>
             {
                 AppSettingsService.Clear();
+                _settings = AppSettingsService.Load();
                 RememberMeBox.IsChecked = false;
                 MessageBox.Show("Kayıtlı oturum temizlendi.", "MIVALIO");
             })
@@ -1849,6 +1850,7 @@ public partial class MainWindow : Window
         ServerStatusText.Text = "BEKLİYOR";
         // Logging out clears all stored settings, including saved game paths.
         AppSettingsService.Clear();
+        _settings = AppSettingsService.Load();
         UserText.Text = "Giriş yapılmadı";
         LogoutButton.Visibility = Visibility.Collapsed;
         MainView.Visibility = Visibility.Collapsed;
