@@ -419,12 +419,12 @@ namespace BrimeVo.Services
             }
 
             var libraries = new List<string>();
-            void AddLibrary(string? ex)
+            void AddLibrary(string? path)
             {
-                if (string.IsNullOrWhiteSpace(ex)) return;
-                if (!Directory.Exists(Path.Combine(ex, "steamapps"))) return;
-                if (libraries.Contains(ex, StringComparer.OrdinalIgnoreCase)) return;
-                libraries.Add(ex);
+                if (string.IsNullOrWhiteSpace(path)) return;
+                if (!Directory.Exists(Path.Combine(path, "steamapps"))) return;
+                if (libraries.Contains(path, StringComparer.OrdinalIgnoreCase)) return;
+                libraries.Add(path);
             }
 
             foreach (var r in roots)
